@@ -1,0 +1,176 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Security;
+
+internal sealed partial class XInput
+{
+    public XInput()
+    {
+    }
+
+    public static bool IsConnected(int index)
+    {
+        // XInputGetState returns 0 only for a connected controller. Any other return, including
+        // the not-connected error, counts as disconnected.
+        XInput.ControllerState state = default(XInput.ControllerState);
+
+        bool flag = XInput.GetState(index, ref state) == 0;
+        return flag ? true : false;
+    }
+
+    [DllImport("kernel32.dll")]
+    extern static IntPtr LoadLibrary(string lpFileName);
+    [DllImport("kernel32.dll")]
+    extern static IntPtr LoadLibraryEx(string lpFileName, IntPtr hReservedNull, uint dwFlags);
+    [DllImport("kernel32.dll")]
+    extern static bool FreeLibrary(IntPtr hModule);
+    [DllImport("kernel32.dll")]
+    extern static uint GetLastError();
+
+    [DllImport("xinput1_4.dll", EntryPoint = "#103", CharSet = CharSet.Auto)]
+    [SuppressUnmanagedCodeSecurity]
+    public extern static void Command103V14(int index);
+    [DllImport("xinput1_4.dll", EntryPoint = "#100", CharSet = CharSet.Auto)]
+    [SuppressUnmanagedCodeSecurity]
+    public extern static int GetStateExV14(int index, ref XInput.ControllerState state);
+    [DllImport("xinput1_4.dll", EntryPoint = "XInputGetBatteryInformation", CharSet = CharSet.Auto)]
+    [SuppressUnmanagedCodeSecurity]
+    public extern static int GetBatteryInformationV14(int index, XInput.QueryMode mode, ref XInput.BatteryInformation information);
+
+    [DllImport("xinput1_3.dll", EntryPoint = "#103", CharSet = CharSet.Auto)]
+    [SuppressUnmanagedCodeSecurity]
+    public extern static void Command103V13(int index);
+    [DllImport("xinput1_3.dll", EntryPoint = "#100", CharSet = CharSet.Auto)]
+    [SuppressUnmanagedCodeSecurity]
+    public extern static int GetStateExV13(int index, ref XInput.ControllerState state);
+    [DllImport("xinput1_3.dll", EntryPoint = "XInputGetBatteryInformation", CharSet = CharSet.Auto)]
+    [SuppressUnmanagedCodeSecurity]
+    public extern static int GetBatteryInformationV13(int index, XInput.QueryMode mode, ref XInput.BatteryInformation information);
+
+    [DllImport("xinput9_1_0.dll", EntryPoint = "XInputSetState", CharSet = CharSet.Auto)]
+    [SuppressUnmanagedCodeSecurity]
+    internal extern static int SetState(int dwUserIndex, ref XInput.Vibration pVibration);
+    [DllImport("xinput9_1_0.dll", EntryPoint = "XInputGetState", CharSet = CharSet.Auto)]
+    [SuppressUnmanagedCodeSecurity]
+    internal extern static int GetState(int dwUserIndex, ref XInput.ControllerState pState);
+
+    /// <summary>
+    /// Probes by loading the library and then freeing it at once. No handle is kept between calls.
+    /// </summary>
+    static bool IsLibraryAvailable(string fileName)
+    {
+        bool result = false;
+        IntPtr module = XInput.LoadLibrary(fileName);
+
+        bool flag = !object.Equals(module, System.IntPtr.Zero);
+
+        if (flag == false)
+        {
+            result = false;
+        }
+        else
+        {
+            result = true;
+        }
+
+        XInput.FreeLibrary(module);
+        return result;
+    }
+
+    /// <summary>
+    /// Each call probes again. The library name comes from DecodeString, so the first call may open
+    /// the string resource. When that library loads, the xinput1_4 ordinal export is used;
+    /// otherwise the xinput1_3 one is.
+    /// </summary>
+    public static void SetVibration(int index)
+    {
+        bool flag = !XInput.IsLibraryAvailable(ResourceStrings.DecodeString(-1654729603));
+
+        if (!flag)
+        {
+            XInput.Command103V14(index);
+        }
+        else
+        {
+            XInput.Command103V13(index);
+        }
+    }
+
+    /// <summary>
+    /// Same library choice as SetVibration. The return code is passed through unchanged, and 0
+    /// means success.
+    /// </summary>
+    public static int ReadState(int index, ref XInput.ControllerState state)
+    {
+        int result;
+        bool flag = !XInput.IsLibraryAvailable(ResourceStrings.DecodeString(-1654729603));
+
+        if (!flag)
+        {
+            result = XInput.GetStateExV14(index, ref state);
+        }
+        else
+        {
+            result = XInput.GetStateExV13(index, ref state);
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Same library choice again. Information is filled in only when the call succeeds.
+    /// </summary>
+    public static int ReadBatteryInformation(int index, XInput.QueryMode mode, ref XInput.BatteryInformation information)
+    {
+        int result;
+        bool flag = !XInput.IsLibraryAvailable(ResourceStrings.DecodeString(-1654729603));
+
+        if (!flag)
+        {
+            result = XInput.GetBatteryInformationV14(index, mode, ref information);
+        }
+        else
+        {
+            result = XInput.GetBatteryInformationV13(index, mode, ref information);
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Motor speeds range over the full ushort range, 0 to 65535.
+    /// </summary>
+    internal struct Vibration
+    {
+        public Vibration(ushort leftMotor, ushort rightMotor) : this()
+        {
+            this.LeftMotor = leftMotor;
+            this.RightMotor = rightMotor;
+        }
+
+        public ushort LeftMotor;
+        public ushort RightMotor;
+    }
+    /// <summary>
+    /// Two single bytes, laid out in declaration order to match the native structure.
+    /// </summary>
+    internal struct BatteryInformation
+    {
+        public byte BatteryType;
+        public byte BatteryLevel;
+    }
+    internal struct ControllerCapabilities
+    {
+        public XInput.WindowFlags Pad;
+        public byte CapabilityType;
+        public byte SubType;
+        public short Flags;
+        public short Reserved1;
+        public short Reserved2;
+        public short Reserved3;
+    }
+
+    internal struct ControllerState
+    {
+        public uint PacketNumber;
+        public XInput.ControllerCapabilities Capabilities;
+    }
+}
