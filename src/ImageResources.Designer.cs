@@ -16,4 +16,48 @@ internal sealed partial class ImageResources {
     [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
     internal ImageResources() {
     }
+    
+    /// <summary>
+    ///   Returns the cached ResourceManager instance used by this class.
+    /// </summary>
+    [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+    internal static global::System.Resources.ResourceManager ResourceManager {
+        get {
+            if (object.ReferenceEquals(resourceMan, null)) {
+                global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("XboxExt.ImageResources", typeof(ImageResources).Assembly);
+                resourceMan = temp;
+            }
+            return resourceMan;
+        }
+    }
+    
+    internal static global::System.Drawing.Bitmap GetBackground() {
+        object obj = ResourceManager.GetObject("Background", resourceCulture);
+        return ((global::System.Drawing.Bitmap)(obj));
+    }
+    
+    internal static global::System.Drawing.Bitmap GetButtons() {
+        object obj = ResourceManager.GetObject("Buttons", resourceCulture);
+        return ((global::System.Drawing.Bitmap)(obj));
+    }
+    
+    internal static global::System.Drawing.Bitmap GetButtonAIcon() {
+        object obj = ResourceManager.GetObject("ButtonA", resourceCulture);
+        return ((global::System.Drawing.Bitmap)(obj));
+    }
+    
+    internal static global::System.Drawing.Bitmap GetButtonBIcon() {
+        object obj = ResourceManager.GetObject("ButtonB", resourceCulture);
+        return ((global::System.Drawing.Bitmap)(obj));
+    }
+    
+    internal static global::System.Drawing.Bitmap GetBatteryIcon() {
+        object obj = ResourceManager.GetObject("Battery", resourceCulture);
+        return ((global::System.Drawing.Bitmap)(obj));
+    }
+    
+    internal static global::System.Drawing.Icon GetTrayIcon() {
+        object obj = ResourceManager.GetObject("TrayIcon", resourceCulture);
+        return ((global::System.Drawing.Icon)(obj));
+    }
 }

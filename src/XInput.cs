@@ -159,7 +159,7 @@ internal sealed partial class XInput
     }
     internal struct ControllerCapabilities
     {
-        public XInput.WindowFlags Pad;
+        public XInput.WindowFlags Buttons;
         public byte CapabilityType;
         public byte SubType;
         public short Flags;
@@ -172,5 +172,24 @@ internal sealed partial class XInput
     {
         public uint PacketNumber;
         public XInput.ControllerCapabilities Capabilities;
+    }
+
+    /// <summary>
+    /// The gamepad's button bits; Guide is only reported by the ordinal #100 state call.
+    /// </summary>
+    [Flags]
+    internal enum WindowFlags : ushort
+    {
+        Guide = 0x0400,
+        A = 0x1000,
+        B = 0x2000
+    }
+
+    /// <summary>
+    /// XInput's battery device type: which device of the slot the battery is read from.
+    /// </summary>
+    internal enum QueryMode : byte
+    {
+        Gamepad = 0
     }
 }
