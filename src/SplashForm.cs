@@ -93,6 +93,13 @@ public sealed class SplashForm : System.Windows.Forms.Form
 
             // Flag 2 is ULW_ALPHA: the blend is applied and colour key 0 is ignored.
             NativeMethods.UpdateLayeredWindow(this.Handle, screenDc, ref topPos, ref size, memDc, ref pointSource, 0, ref blend, 2);
+        }
+        catch (Exception)
+        {
+
+        }
+        finally
+        {
             bitmap.Dispose();
             NativeMethods.ReleaseDC(IntPtr.Zero, screenDc);
 
@@ -105,10 +112,6 @@ public sealed class SplashForm : System.Windows.Forms.Form
             }
 
             NativeMethods.DeleteDC(memDc);
-        }
-        catch (Exception)
-        {
-
         }
     }
 
@@ -283,12 +286,12 @@ public sealed class SplashForm : System.Windows.Forms.Form
         AnimationTimer.Tick += new EventHandler(OnTimerTick);
 
         bmpBackground = RenderBackground();
-        ShowLayeredBitmap(bmpBackground);
+        ShowLayeredBitmap(new Bitmap(bmpBackground));
     }
 
     protected override void OnPaint(PaintEventArgs e)
     {
-        ShowLayeredBitmap(bmpBackground);
+        ShowLayeredBitmap(new Bitmap(bmpBackground));
     }
 
     protected override void Dispose(bool disposing)
@@ -296,6 +299,10 @@ public sealed class SplashForm : System.Windows.Forms.Form
         if (disposing && (components != null))
         {
             components.Dispose();
+        }
+        if (disposing && (bmpBackground != null))
+        {
+            bmpBackground.Dispose();
         }
         base.Dispose(disposing);
     }

@@ -53,11 +53,13 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
             if (holdCounts[index] >= 20)
             {
+                holdCounts[index] = 0;
                 PollTimer.Stop();
                 splashForm = new SplashForm();
                 splashForm.Closed += new EventHandler(OnSplashClosed);
                 splashForm.TrackedIndex = index;
                 splashForm.Show();
+                break;
             }
         }
     }

@@ -8,6 +8,8 @@
  *   disconnected, as a controller that turns off disappears.
  * - kernel32.dll: LoadLibrary gives a handle for the xinput names served here and none for others.
  * - user32.dll / gdi32.dll: the DC and layered-window calls answer success; no compositor.
+ *   GetGuiResources counts the DCs that GetDC and CreateCompatibleDC gave out and that ReleaseDC
+ *   and DeleteDC have not yet taken back, as the process's GDI object count (flags 0).
  */
 #include <stdio.h>
 #include <stdlib.h>
@@ -129,10 +131,13 @@ int FreeLibrary(void *module)
     return module != NULL;
 }
 
-void *GetDC(void *window) { return (void *)1; }
-int ReleaseDC(void *window, void *dc) { return 1; }
-void *CreateCompatibleDC(void *dc) { return (void *)1; }
+static int open_dcs;
+
+void *GetDC(void *window) { open_dcs++; return (void *)1; }
+int ReleaseDC(void *window, void *dc) { open_dcs--; return 1; }
+void *CreateCompatibleDC(void *dc) { open_dcs++; return (void *)1; }
 void *SelectObject(void *dc, void *object) { return (void *)1; }
 int DeleteObject(void *object) { return 1; }
-int DeleteDC(void *dc) { return 1; }
+int DeleteDC(void *dc) { open_dcs--; return 1; }
 int UpdateLayeredWindow(void *window, void *dst, void *point, void *size, void *src, void *srcPoint, int key, void *blend, int flags) { return 1; }
+int GetGuiResources(void *process, int flags) { return flags == 0 ? open_dcs : 0; }

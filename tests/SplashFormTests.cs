@@ -1,12 +1,17 @@
 using System;
 using System.Drawing;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Xunit;
 
 public sealed class SplashFormTests : IDisposable
 {
     private readonly SplashForm overlay;
+
+    // The stand-in's count of the DCs not yet released (GR_GDIOBJECTS).
+    [DllImport("libwindows_dlls.so")]
+    private static extern int GetGuiResources(IntPtr process, int flags);
 
     public SplashFormTests()
     {
@@ -56,5 +61,18 @@ public sealed class SplashFormTests : IDisposable
                 Assert.Equal(x >= 20 - width && x < 20, white);
             }
         }
+    }
+
+    [Fact]
+    public void ShowingThePictureReleasesBothDeviceContextsAlsoWhenItFails()
+    {
+        int before = GetGuiResources(IntPtr.Zero, 0);
+        Bitmap picture = this.overlay.RenderBackground();
+
+        this.overlay.ShowLayeredBitmap(picture);
+        // The picture is disposed once shown, so a second push fails inside.
+        this.overlay.ShowLayeredBitmap(picture);
+
+        Assert.Equal(before, GetGuiResources(IntPtr.Zero, 0));
     }
 }
