@@ -40,13 +40,13 @@ public sealed class SplashForm : System.Windows.Forms.Form
         XInput.ControllerState xboxData = new XInput.ControllerState();
 
         XInput.ReadState(TrackedIndex, ref xboxData);
-        if (xboxData.Capabilities.Buttons == XInput.WindowFlags.A)
+        if (xboxData.Gamepad.Buttons == XInput.GamepadButtons.A)
         {
-            XInput.SetVibration(TrackedIndex);
+            XInput.PowerOffController(TrackedIndex);
             AnimationTimer.Stop();
             this.Close();
         }
-        else if (xboxData.Capabilities.Buttons == XInput.WindowFlags.B)
+        else if (xboxData.Gamepad.Buttons == XInput.GamepadButtons.B)
         {
             AnimationTimer.Stop();
             this.Close();
@@ -203,7 +203,7 @@ public sealed class SplashForm : System.Windows.Forms.Form
     public Bitmap DrawBadge(Bitmap source)
     {
         XInput.BatteryInformation battery = new XInput.BatteryInformation();
-        XInput.ReadBatteryInformation(TrackedIndex, XInput.QueryMode.Gamepad, ref battery);
+        XInput.ReadBatteryInformation(TrackedIndex, XInput.BatteryDeviceType.Gamepad, ref battery);
 
         int nCurAlpha = 0;
         int nMaxAlpha = 0;

@@ -42,7 +42,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
             XInput.ReadState(index, ref state);
             // A bitmask test, so guide counts even while other buttons are held.
-            if ((state.Capabilities.Buttons & XInput.WindowFlags.Guide) != 0)
+            if ((state.Gamepad.Buttons & XInput.GamepadButtons.Guide) != 0)
             {
                 holdCounts[index]++;
             }

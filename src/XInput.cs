@@ -14,8 +14,7 @@ internal sealed partial class XInput
         // the not-connected error, counts as disconnected.
         XInput.ControllerState state = default(XInput.ControllerState);
 
-        bool flag = XInput.GetState(index, ref state) == 0;
-        return flag ? true : false;
+        return XInput.GetState(index, ref state) == 0;
     }
 
     [DllImport("kernel32.dll")]
@@ -29,23 +28,23 @@ internal sealed partial class XInput
 
     [DllImport("xinput1_4.dll", EntryPoint = "#103", CharSet = CharSet.Auto)]
     [SuppressUnmanagedCodeSecurity]
-    public extern static void Command103V14(int index);
+    public extern static void PowerOffControllerV14(int index);
     [DllImport("xinput1_4.dll", EntryPoint = "#100", CharSet = CharSet.Auto)]
     [SuppressUnmanagedCodeSecurity]
     public extern static int GetStateExV14(int index, ref XInput.ControllerState state);
     [DllImport("xinput1_4.dll", EntryPoint = "XInputGetBatteryInformation", CharSet = CharSet.Auto)]
     [SuppressUnmanagedCodeSecurity]
-    public extern static int GetBatteryInformationV14(int index, XInput.QueryMode mode, ref XInput.BatteryInformation information);
+    public extern static int GetBatteryInformationV14(int index, XInput.BatteryDeviceType deviceType, ref XInput.BatteryInformation information);
 
     [DllImport("xinput1_3.dll", EntryPoint = "#103", CharSet = CharSet.Auto)]
     [SuppressUnmanagedCodeSecurity]
-    public extern static void Command103V13(int index);
+    public extern static void PowerOffControllerV13(int index);
     [DllImport("xinput1_3.dll", EntryPoint = "#100", CharSet = CharSet.Auto)]
     [SuppressUnmanagedCodeSecurity]
     public extern static int GetStateExV13(int index, ref XInput.ControllerState state);
     [DllImport("xinput1_3.dll", EntryPoint = "XInputGetBatteryInformation", CharSet = CharSet.Auto)]
     [SuppressUnmanagedCodeSecurity]
-    public extern static int GetBatteryInformationV13(int index, XInput.QueryMode mode, ref XInput.BatteryInformation information);
+    public extern static int GetBatteryInformationV13(int index, XInput.BatteryDeviceType deviceType, ref XInput.BatteryInformation information);
 
     [DllImport("xinput9_1_0.dll", EntryPoint = "XInputSetState", CharSet = CharSet.Auto)]
     [SuppressUnmanagedCodeSecurity]
@@ -59,19 +58,8 @@ internal sealed partial class XInput
     /// </summary>
     static bool IsLibraryAvailable(string fileName)
     {
-        bool result = false;
         IntPtr module = XInput.LoadLibrary(fileName);
-
-        bool flag = !object.Equals(module, System.IntPtr.Zero);
-
-        if (flag == false)
-        {
-            result = false;
-        }
-        else
-        {
-            result = true;
-        }
+        bool result = module != IntPtr.Zero;
 
         XInput.FreeLibrary(module);
         return result;
@@ -82,30 +70,26 @@ internal sealed partial class XInput
     /// the string resource. When that library loads, the xinput1_4 ordinal export is used;
     /// otherwise the xinput1_3 one is.
     /// </summary>
-    public static void SetVibration(int index)
+    public static void PowerOffController(int index)
     {
-        bool flag = !XInput.IsLibraryAvailable(ResourceStrings.DecodeString(-1654729603));
-
-        if (!flag)
+        if (XInput.IsLibraryAvailable(ResourceStrings.DecodeString(-1654729603)))
         {
-            XInput.Command103V14(index);
+            XInput.PowerOffControllerV14(index);
         }
         else
         {
-            XInput.Command103V13(index);
+            XInput.PowerOffControllerV13(index);
         }
     }
 
     /// <summary>
-    /// Same library choice as SetVibration. The return code is passed through unchanged, and 0
-    /// means success.
+    /// Same library choice as PowerOffController. The return code is passed through unchanged,
+    /// and 0 means success.
     /// </summary>
     public static int ReadState(int index, ref XInput.ControllerState state)
     {
         int result;
-        bool flag = !XInput.IsLibraryAvailable(ResourceStrings.DecodeString(-1654729603));
-
-        if (!flag)
+        if (XInput.IsLibraryAvailable(ResourceStrings.DecodeString(-1654729603)))
         {
             result = XInput.GetStateExV14(index, ref state);
         }
@@ -119,18 +103,16 @@ internal sealed partial class XInput
     /// <summary>
     /// Same library choice again. Information is filled in only when the call succeeds.
     /// </summary>
-    public static int ReadBatteryInformation(int index, XInput.QueryMode mode, ref XInput.BatteryInformation information)
+    public static int ReadBatteryInformation(int index, XInput.BatteryDeviceType deviceType, ref XInput.BatteryInformation information)
     {
         int result;
-        bool flag = !XInput.IsLibraryAvailable(ResourceStrings.DecodeString(-1654729603));
-
-        if (!flag)
+        if (XInput.IsLibraryAvailable(ResourceStrings.DecodeString(-1654729603)))
         {
-            result = XInput.GetBatteryInformationV14(index, mode, ref information);
+            result = XInput.GetBatteryInformationV14(index, deviceType, ref information);
         }
         else
         {
-            result = XInput.GetBatteryInformationV13(index, mode, ref information);
+            result = XInput.GetBatteryInformationV13(index, deviceType, ref information);
         }
         return result;
     }
@@ -157,28 +139,28 @@ internal sealed partial class XInput
         public byte BatteryType;
         public byte BatteryLevel;
     }
-    internal struct ControllerCapabilities
+    internal struct Gamepad
     {
-        public XInput.WindowFlags Buttons;
-        public byte CapabilityType;
-        public byte SubType;
-        public short Flags;
-        public short Reserved1;
-        public short Reserved2;
-        public short Reserved3;
+        public XInput.GamepadButtons Buttons;
+        public byte LeftTrigger;
+        public byte RightTrigger;
+        public short ThumbLX;
+        public short ThumbLY;
+        public short ThumbRX;
+        public short ThumbRY;
     }
 
     internal struct ControllerState
     {
         public uint PacketNumber;
-        public XInput.ControllerCapabilities Capabilities;
+        public XInput.Gamepad Gamepad;
     }
 
     /// <summary>
     /// The gamepad's button bits; Guide is only reported by the ordinal #100 state call.
     /// </summary>
     [Flags]
-    internal enum WindowFlags : ushort
+    internal enum GamepadButtons : ushort
     {
         Guide = 0x0400,
         A = 0x1000,
@@ -188,7 +170,7 @@ internal sealed partial class XInput
     /// <summary>
     /// XInput's battery device type: which device of the slot the battery is read from.
     /// </summary>
-    internal enum QueryMode : byte
+    internal enum BatteryDeviceType : byte
     {
         Gamepad = 0
     }
