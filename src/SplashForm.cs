@@ -12,13 +12,13 @@ using Timer = System.Windows.Forms.Timer;
 public sealed class SplashForm : System.Windows.Forms.Form
 {
     Bitmap bmpBackground;
-    public Timer AnimationTimer;
+    public Timer ButtonTimer;
     private Label lblTitle;
     private PictureBox picButtonA;
     private Label lblButtonA;
     private PictureBox picButtonB;
     private Label lblButtonB;
-    private PictureBox bmpLThumb;
+    private PictureBox picBattery;
     /// <summary>
     /// Slot 0 to 3 to read buttons and battery from; set it before Show, because Load renders with
     /// it.
@@ -37,18 +37,18 @@ public sealed class SplashForm : System.Windows.Forms.Form
     /// </summary>
     public void OnTimerTick(object sender, EventArgs e)
     {
-        XInput.ControllerState xboxData = new XInput.ControllerState();
+        XInput.ControllerState state = new XInput.ControllerState();
 
-        XInput.ReadState(TrackedIndex, ref xboxData);
-        if (xboxData.Gamepad.Buttons == XInput.GamepadButtons.A)
+        XInput.ReadState(TrackedIndex, ref state);
+        if (state.Gamepad.Buttons == XInput.GamepadButtons.A)
         {
             XInput.PowerOffController(TrackedIndex);
-            AnimationTimer.Stop();
+            ButtonTimer.Stop();
             this.Close();
         }
-        else if (xboxData.Gamepad.Buttons == XInput.GamepadButtons.B)
+        else if (state.Gamepad.Buttons == XInput.GamepadButtons.B)
         {
-            AnimationTimer.Stop();
+            ButtonTimer.Stop();
             this.Close();
         }
     }
@@ -86,10 +86,10 @@ public sealed class SplashForm : System.Windows.Forms.Form
             Point topPos = new Point(this.Left, this.Top);
 
             NativeMethods.BlendFunction blend = new NativeMethods.BlendFunction();
-            blend.BlendOp = (byte)0;
-            blend.BlendFlags = (byte)0;
+            blend.BlendOp = 0;
+            blend.BlendFlags = 0;
             blend.SourceConstantAlpha = 255;
-            blend.AlphaFormat = (byte)1;
+            blend.AlphaFormat = 1;
 
             // Flag 2 is ULW_ALPHA: the blend is applied and colour key 0 is ignored.
             NativeMethods.UpdateLayeredWindow(this.Handle, screenDc, ref topPos, ref size, memDc, ref pointSource, 0, ref blend, 2);
@@ -123,15 +123,15 @@ public sealed class SplashForm : System.Windows.Forms.Form
     {
         using (Graphics g = Graphics.FromImage(source))
         {
-            for (int a = 0; a < 4; a++)
+            for (int slot = 0; slot < 4; slot++)
             {
-                bool connected = XInput.IsConnected(a);
+                bool connected = XInput.IsConnected(slot);
 
                 // Only a connected tracked slot gets the 35x35 sprite; a disconnected tracked slot
                 // takes the disconnected icon.
-                if (connected && TrackedIndex == a)
+                if (connected && TrackedIndex == slot)
                 {
-                    switch (a)
+                    switch (slot)
                     {
                         case 0:
                             // Sprite origins: slot 1 is x = 1*35+130 = 165, y = 1*40-34 = 6; slot
@@ -153,7 +153,7 @@ public sealed class SplashForm : System.Windows.Forms.Form
                 {
                     if (connected)
                     {
-                        switch (a)
+                        switch (slot)
                         {
                             case 0:
                                 // The 0*183 and 0*85 terms are zero: connected sprites start at x
@@ -173,7 +173,7 @@ public sealed class SplashForm : System.Windows.Forms.Form
                     }
                     else
                     {
-                        switch (a)
+                        switch (slot)
                         {
                             case 0:
                                 g.DrawImage(CropBitmap(ImageResources.GetButtons(), (0 * 183) + 3, (0 * 85) + 13, 27, 27), new Rectangle(25, 29, 27, 27));
@@ -197,42 +197,42 @@ public sealed class SplashForm : System.Windows.Forms.Form
     }
 
     /// <summary>
-    /// Right-aligns the battery bar in a 20 px span. nMaxAlpha is the width (levels 1, 2, 3 give 4,
-    /// 10, 20 px; others give 0, no bar) and nCurAlpha the offset. Level 2: x = 345+8+10 = 363.
+    /// Right-aligns the battery bar in a 20 px span. barWidth is the width (levels 1, 2, 3 give 4,
+    /// 10, 20 px; others give 0, no bar) and barOffset the offset. Level 2: x = 345+8+10 = 363.
     /// </summary>
-    public Bitmap DrawBadge(Bitmap source)
+    public Bitmap DrawBatteryBar(Bitmap source)
     {
         XInput.BatteryInformation battery = new XInput.BatteryInformation();
         XInput.ReadBatteryInformation(TrackedIndex, XInput.BatteryDeviceType.Gamepad, ref battery);
 
-        int nCurAlpha = 0;
-        int nMaxAlpha = 0;
+        int barOffset = 0;
+        int barWidth = 0;
         switch (battery.BatteryLevel)
         {
             case 1:
-                nMaxAlpha = 4;
+                barWidth = 4;
                 break;
             case 2:
-                nMaxAlpha = 10;
+                barWidth = 10;
                 break;
             case 3:
-                nMaxAlpha = 20;
+                barWidth = 20;
                 break;
             case 0:
             default:
-                nMaxAlpha = 0;
+                barWidth = 0;
                 break;
         }
-        nCurAlpha = 20 - nMaxAlpha;
+        barOffset = 20 - barWidth;
 
         using (Graphics g = Graphics.FromImage(source))
         using (Brush brush = new SolidBrush(Color.White))
         {
             g.FillRectangle(brush, new Rectangle(
-                bmpLThumb.Location.X + 8 + nCurAlpha,
-                bmpLThumb.Location.Y + 4,
-                nMaxAlpha * 1,
-                8 * 1));
+                picBattery.Location.X + 8 + barOffset,
+                picBattery.Location.Y + 4,
+                barWidth,
+                8));
         }
 
         return source;
@@ -245,8 +245,7 @@ public sealed class SplashForm : System.Windows.Forms.Form
     public Bitmap CropBitmap(Bitmap bitmap, int cropX, int cropY, int cropWidth, int cropHeight)
     {
         Rectangle rect = new Rectangle(cropX, cropY, cropWidth, cropHeight);
-        Bitmap cropped = bitmap.Clone(rect, bitmap.PixelFormat);
-        return cropped;
+        return bitmap.Clone(rect, bitmap.PixelFormat);
     }
 
     /// <summary>
@@ -267,23 +266,23 @@ public sealed class SplashForm : System.Windows.Forms.Form
             }
             catch (Exception ex)
             {
-                Console.WriteLine("" + c.Name + " eror in capture" + ex.Message);
+                Console.WriteLine(c.Name + " eror in capture" + ex.Message);
                 Console.WriteLine(ex.StackTrace);
             }
         }
 
         source = DrawStateIcons(source);
-        source = DrawBadge(source);
+        source = DrawBatteryBar(source);
 
         return source;
     }
 
-    private void Popup_Load(object sender, EventArgs e)
+    private void SplashForm_Load(object sender, EventArgs e)
     {
-        AnimationTimer = new Timer();
-        AnimationTimer.Interval = 50;
-        AnimationTimer.Enabled = true;
-        AnimationTimer.Tick += new EventHandler(OnTimerTick);
+        ButtonTimer = new Timer();
+        ButtonTimer.Interval = 50;
+        ButtonTimer.Enabled = true;
+        ButtonTimer.Tick += new EventHandler(OnTimerTick);
 
         bmpBackground = RenderBackground();
         ShowLayeredBitmap(new Bitmap(bmpBackground));
@@ -315,10 +314,10 @@ public sealed class SplashForm : System.Windows.Forms.Form
         this.lblButtonA = new Label();
         this.picButtonB = new PictureBox();
         this.lblButtonB = new Label();
-        this.bmpLThumb = new PictureBox();
+        this.picBattery = new PictureBox();
         ((ISupportInitialize)(this.picButtonA)).BeginInit();
         ((ISupportInitialize)(this.picButtonB)).BeginInit();
-        ((ISupportInitialize)(this.bmpLThumb)).BeginInit();
+        ((ISupportInitialize)(this.picBattery)).BeginInit();
         this.SuspendLayout();
         // 
         // lblTitle
@@ -383,17 +382,17 @@ public sealed class SplashForm : System.Windows.Forms.Form
         this.lblButtonB.Text = AppStrings.GetString(ResourceStrings.DecodeString(-1654729390));
         this.lblButtonB.TextAlign = ContentAlignment.MiddleCenter;
         // 
-        // bmpLThumb
+        // picBattery
         // 
-        this.bmpLThumb.Anchor = AnchorStyles.None;
-        this.bmpLThumb.BackColor = Color.Transparent;
-        this.bmpLThumb.Image = ImageResources.GetBatteryIcon();
-        this.bmpLThumb.Location = new Point(345, 21);
-        this.bmpLThumb.Margin = new Padding(0);
-        this.bmpLThumb.Name = ResourceStrings.DecodeString(-1654729381);
-        this.bmpLThumb.Size = new Size(32, 16);
-        this.bmpLThumb.TabIndex = 1;
-        this.bmpLThumb.TabStop = false;
+        this.picBattery.Anchor = AnchorStyles.None;
+        this.picBattery.BackColor = Color.Transparent;
+        this.picBattery.Image = ImageResources.GetBatteryIcon();
+        this.picBattery.Location = new Point(345, 21);
+        this.picBattery.Margin = new Padding(0);
+        this.picBattery.Name = ResourceStrings.DecodeString(-1654729381);
+        this.picBattery.Size = new Size(32, 16);
+        this.picBattery.TabIndex = 1;
+        this.picBattery.TabStop = false;
         // 
         // SplashForm
         // 
@@ -403,7 +402,7 @@ public sealed class SplashForm : System.Windows.Forms.Form
         this.ClientSize = new Size(398, 138);
         this.Controls.Add(this.lblButtonB);
         this.Controls.Add(this.lblButtonA);
-        this.Controls.Add(this.bmpLThumb);
+        this.Controls.Add(this.picBattery);
         this.Controls.Add(this.picButtonB);
         this.Controls.Add(this.picButtonA);
         this.Controls.Add(this.lblTitle);
@@ -413,10 +412,10 @@ public sealed class SplashForm : System.Windows.Forms.Form
         this.StartPosition = FormStartPosition.CenterScreen;
         this.Text = ResourceStrings.DecodeString(-1654729558);
         this.TopMost = true;
-        this.Load += new EventHandler(this.Popup_Load);
+        this.Load += new EventHandler(this.SplashForm_Load);
         ((ISupportInitialize)(this.picButtonA)).EndInit();
         ((ISupportInitialize)(this.picButtonB)).EndInit();
-        ((ISupportInitialize)(this.bmpLThumb)).EndInit();
+        ((ISupportInitialize)(this.picBattery)).EndInit();
         this.ResumeLayout(false);
         this.PerformLayout();
     }

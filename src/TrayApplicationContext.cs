@@ -66,7 +66,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
     private void OnSplashClosed(object sender, EventArgs e)
     {
-        splashForm.AnimationTimer.Stop();
+        splashForm.ButtonTimer.Stop();
         // Runs pending finalizers from the closed overlay before polling resumes.
         GC.Collect();
         GC.WaitForPendingFinalizers();

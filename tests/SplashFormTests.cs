@@ -50,10 +50,10 @@ public sealed class SplashFormTests : IDisposable
     public void BatteryBarWidthFollowsLevelRightAlignedBesideIcon(int level, int width)
     {
         Controllers.Set("1 0x0000 3", "1 0x0000 " + level);
-        Point icon = ((PictureBox)typeof(SplashForm).GetField("bmpLThumb", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.overlay)).Location;
+        Point icon = ((PictureBox)typeof(SplashForm).GetField("picBattery", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.overlay)).Location;
 
         // Mono may scale the layout, so the picture is as large as the form has become.
-        using (Bitmap bitmap = this.overlay.DrawBadge(new Bitmap(this.overlay.ClientSize.Width, this.overlay.ClientSize.Height)))
+        using (Bitmap bitmap = this.overlay.DrawBatteryBar(new Bitmap(this.overlay.ClientSize.Width, this.overlay.ClientSize.Height)))
         {
             for (int x = 0; x <= 20; x++)
             {
