@@ -22,7 +22,7 @@ public sealed class UpdateCheckForm : Form
     {
         try
         {
-            string result = e.Result.ToString();
+            string result = e.Result;
             string[] parts = result.Split(new char[] { '|' });
             if (Convert.ToBoolean(parts[0]))
             {
@@ -81,9 +81,9 @@ public sealed class UpdateCheckForm : Form
         }
     }
 
-    private void frmUpdate_Shown(object sender, System.EventArgs e)
+    private void UpdateCheckForm_Shown(object sender, System.EventArgs e)
     {
-        new CloseHandler(DownloadUpdate).BeginInvoke(this, null, null);
+        new DownloadHandler(DownloadUpdate).BeginInvoke(this, null, null);
     }
 
     protected override void Dispose(bool disposing)
@@ -138,10 +138,10 @@ public sealed class UpdateCheckForm : Form
         this.SizeGripStyle = SizeGripStyle.Hide;
         this.StartPosition = FormStartPosition.CenterScreen;
         this.Text = AppStrings.GetString(ResourceStrings.DecodeString(-1654729212));
-        this.Shown += new EventHandler(this.frmUpdate_Shown);
+        this.Shown += new EventHandler(this.UpdateCheckForm_Shown);
         this.ResumeLayout(false);
         this.PerformLayout();
     }
 
-    public delegate void CloseHandler(object state);
+    public delegate void DownloadHandler(object state);
 }
